@@ -71,6 +71,9 @@ namespace ConsoleApp {
                     var result = client.PostAsync(url, content).Result;
                     stopwatch.Stop();
                     Console.WriteLine(result.ToString() + Environment.NewLine + result.Content.ReadAsStringAsync().Result + Environment.NewLine + "Durée PostAsync (ms) : " + stopwatch.ElapsedMilliseconds.ToString());
+                    // An error status ends in the catch below, so TS2Log deletes nothing the server
+                    // did not store.
+                    result.EnsureSuccessStatusCode();
                 }
     }
 
@@ -158,6 +161,7 @@ namespace ConsoleApp {
             }
             catch (Exception e) {
                 Console.WriteLine("Exception testprog : " + e.Message + Environment.NewLine + e.StackTrace);
+                Environment.ExitCode = 1;
             }
 
         }
@@ -202,9 +206,9 @@ namespace ConsoleApp {
                         FileName = fileName
                     };
 
-                    // The content type is set on the multipart container itself, which replaces
-                    // its default multipart media type.
-                    content.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
+                    // The content type is set on the file part; the container keeps its multipart
+                    // media type and boundary.
+                    fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/xml");
                     content.Add(fileContent);
                     var result = client.PostAsync(url, content).Result;
                     Console.WriteLine(result.ToString());
@@ -212,6 +216,7 @@ namespace ConsoleApp {
             }
             catch (Exception e) {
                 Console.WriteLine("Exception testprog : " + e.Message);
+                Environment.ExitCode = 1;
             }
 
         }

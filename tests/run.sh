@@ -56,6 +56,10 @@ fresh; rm "$w/rapport.v2.doc"; run "$w/rapport.v2.doc" "$url" 0044 TS2Log
 check "a missing document with TS2Log is not posted but its companions go" eval \
     '! grep -q "before POST" "$tmp/out" && [ ! -e "$tmp/store/0044" ] && none_left && [ ! -e "$w/rapport.v2" ]'
 
+fresh; echo x > "$tmp/store/0047"; run "$w/rapport.v2.doc" "$url" 0047 TS2Log
+check "an error status from the server (its 0047 folder is a file) keeps the document and its companions" eval \
+    'grep -q "StatusCode: 500" "$tmp/out" && grep -q "Exception testprog" "$tmp/out" && [ -f "$w/rapport.v2.doc" ] && all_left && [ -d "$w/rapport.v2" ]'
+
 fresh; mkdir "$w/rapport.v2/sub"; run "$w/rapport.v2.doc" "$url" 0045 TS2Log
 check "a subfolder left in the document's folder ends in Exception testprog" grep -q "Exception testprog" "$tmp/out"
 run
