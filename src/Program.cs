@@ -26,8 +26,8 @@ namespace ConsoleApp {
                 HttpClient client = new HttpClient();
                 string url = values[1];
                 string codeag = "9998";
-                string fullurloffile = values[0];
-                FileInfo fi = new FileInfo(fullurloffile);
+                string fullpath = values[0];
+                FileInfo fi = new FileInfo(fullpath);
                 string fileName = fi.Name;
                 // Keeps the trailing backslash so that file names can be appended directly.
                 string parentpath = fi.DirectoryName + @"\";   // on récupère le repertoire parent
@@ -44,9 +44,9 @@ namespace ConsoleApp {
                 System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
 
                 Console.WriteLine("Agence: " + codeag);
-                Console.WriteLine("URL: " + url + " filename: " + fileName + " full arg: " + fullurloffile);
+                Console.WriteLine("URL: " + url + " filename: " + fileName + " full arg: " + fullpath);
 
-                if (File.Exists(fullurloffile))
+                if (File.Exists(fullpath))
                 {
                     using (var content = new MultipartFormDataContent())
                     {
